@@ -1,0 +1,20 @@
+CREATE TABLE Employee (Name NVARCHAR(100), Age INT)
+GO
+CREATE PROCEDURE AddEmployee @Name NVARCHAR(100), @Age INT AS
+INSERT INTO Employee (Name, Age) VALUES (@Name, @Age)
+GO
+CREATE PROCEDURE FindEmployee @Name NVARCHAR(100) AS
+SELECT Name, Age FROM Employee WHERE Name = @Name
+GO
+CREATE PROCEDURE GetEmployees AS
+SELECT Name, Age FROM Employee ORDER BY Name
+GO
+CREATE PROCEDURE GetEmployeesAndCount AS
+SELECT Name, Age FROM Employee ORDER BY Name;
+SELECT COUNT(*) AS Total FROM Employee
+GO
+CREATE PROCEDURE ClearEmployees AS
+DELETE FROM Employee
+GO
+CREATE PROCEDURE GetRvlfEmployees AS
+SELECT * FROM rvlfEmployee
