@@ -158,10 +158,12 @@ public class DataAccessTests
     }
 
     [Fact]
-    public void MissingProcedureThrowsTheServersError()
+    public void MissingOrFailingProcedureThrowsTheServersError()
     {
         UseServer();
         SqlException error = Assert.Throws<SqlException>(() => ExecuteCommand("NoSuchProcedure"));
         Assert.Contains("Could not find stored procedure 'NoSuchProcedure'", error.Message);
+        error = Assert.Throws<SqlException>(() => GetDataTable("AddEmployee", new Hashtable { { "@Name", "Ann" } }));
+        Assert.Contains("@Age", error.Message);
     }
 }
