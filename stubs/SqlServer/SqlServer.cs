@@ -64,62 +64,62 @@ public class SqlServer
             NetworkStream stream = client.GetStream();
             string bulkTable = null;
             byte[] header = new byte[8];
-            while (true)
+            // A client that closes or resets its connection ends this thread.
+            try
             {
-                // A message may span packets; status bit 0x01 marks its last one.
-                MemoryStream message = new MemoryStream();
-                do
+                while (true)
                 {
-                    try
+                    // A message may span packets; status bit 0x01 marks its last one.
+                    MemoryStream message = new MemoryStream();
+                    do
                     {
                         stream.ReadExactly(header);
+                        byte[] body = new byte[(header[2] << 8 | header[3]) - 8];
+                        stream.ReadExactly(body);
+                        message.Write(body);
                     }
-                    catch (Exception)
+                    while ((header[1] & 1) == 0);
+                    BinaryReader r = new BinaryReader(new MemoryStream(message.ToArray()), Encoding.Unicode);
+                    MemoryStream reply = new MemoryStream();
+                    BinaryWriter w = new BinaryWriter(reply, Encoding.Unicode);
+                    try
                     {
-                        return;
+                        lock (db)
+                        {
+                            bulkTable = Answer(header[0], r, w, bulkTable);
+                        }
                     }
-                    byte[] body = new byte[(header[2] << 8 | header[3]) - 8];
-                    stream.ReadExactly(body);
-                    message.Write(body);
-                }
-                while ((header[1] & 1) == 0);
-                BinaryReader r = new BinaryReader(new MemoryStream(message.ToArray()), Encoding.Unicode);
-                MemoryStream reply = new MemoryStream();
-                BinaryWriter w = new BinaryWriter(reply, Encoding.Unicode);
-                try
-                {
-                    lock (db)
+                    catch (Exception ex)
                     {
-                        bulkTable = Answer(header[0], r, w, bulkTable);
+                        // An ERROR token makes the client throw SqlException with this message.
+                        reply.SetLength(0);
+                        w.Write((byte)0xAA);
+                        w.Write((short)(14 + 2 * ex.Message.Length));
+                        w.Write(50000);
+                        w.Write((byte)1);
+                        w.Write((byte)16);
+                        w.Write((short)ex.Message.Length);
+                        w.Write(ex.Message.ToCharArray());
+                        w.Write((short)0);
+                        w.Write(0);
+                        Done(w, 2, 0);
                     }
-                }
-                catch (Exception ex)
-                {
-                    // An ERROR token makes the client throw SqlException with this message.
-                    reply.SetLength(0);
-                    w.Write((byte)0xAA);
-                    w.Write((short)(14 + 2 * ex.Message.Length));
-                    w.Write(50000);
-                    w.Write((byte)1);
-                    w.Write((byte)16);
-                    w.Write((short)ex.Message.Length);
-                    w.Write(ex.Message.ToCharArray());
-                    w.Write((short)0);
-                    w.Write(0);
-                    Done(w, 2, 0);
-                }
-                byte[] data = reply.ToArray();
-                for (int at = 0; ; at += 4000)
-                {
-                    int n = Math.Min(4000, data.Length - at);
-                    bool last = at + n == data.Length;
-                    stream.Write(new byte[] { 4, (byte)(last ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 0, 1, 0 });
-                    stream.Write(data, at, n);
-                    if (last)
+                    byte[] data = reply.ToArray();
+                    for (int at = 0; ; at += 4000)
                     {
-                        break;
+                        int n = Math.Min(4000, data.Length - at);
+                        bool last = at + n == data.Length;
+                        stream.Write(new byte[] { 4, (byte)(last ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 0, 1, 0 });
+                        stream.Write(data, at, n);
+                        if (last)
+                        {
+                            break;
+                        }
                     }
                 }
+            }
+            catch (IOException)
+            {
             }
         }
     }
