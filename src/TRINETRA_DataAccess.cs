@@ -93,6 +93,7 @@ namespace DataAccess
             try
             {
                 SqlCommand cmd = GetDataCommand(sql, param);
+                using SqlConnection con = cmd.Connection;
                 // This is the same value GetDataCommand already set.
                 cmd.CommandTimeout = 0;
                 cmd.ExecuteNonQuery();
@@ -110,6 +111,7 @@ namespace DataAccess
             try
             {
                 SqlCommand cmd = GetDataCommand(sql, param);
+                using SqlConnection con = cmd.Connection;
                 cmd.CommandTimeout = 0;
                 cmd.ExecuteNonQuery();
                 cmd.Connection.Close();
@@ -126,6 +128,7 @@ namespace DataAccess
             try
             {
                 SqlCommand cmd = GetDataCommand(sql);
+                using SqlConnection con = cmd.Connection;
                 cmd.CommandTimeout = 0;
                 cmd.ExecuteNonQuery();
                 cmd.Connection.Close();
@@ -143,6 +146,7 @@ namespace DataAccess
             try
             {
                 SqlCommand cmd = GetDataCommand(sql, param);
+                using SqlConnection con = cmd.Connection;
                 cmd.CommandTimeout = 0;
                 cmd.ExecuteScalar();
                 cmd.Connection.Close();
@@ -199,6 +203,7 @@ namespace DataAccess
                 DataSet ds = new DataSet();
                 SqlDataAdapter SqlDa = new SqlDataAdapter();
                 SqlDa.SelectCommand = GetDataCommand(sql, param);
+                using SqlConnection con = SqlDa.SelectCommand.Connection;
                 // Fill leaves an already open connection open, which is why the next line closes
                 // it.
                 SqlDa.Fill(ds);
@@ -219,6 +224,7 @@ namespace DataAccess
                 DataSet ds = new DataSet();
                 SqlDataAdapter SqlDa = new SqlDataAdapter();
                 SqlDa.SelectCommand = GetDataCommand(sql, param);
+                using SqlConnection con = SqlDa.SelectCommand.Connection;
                 SqlDa.Fill(ds);
                 SqlDa.SelectCommand.Connection.Close();
                 SqlDa.SelectCommand.Dispose();
@@ -237,6 +243,7 @@ namespace DataAccess
                 DataSet ds = new DataSet();
                 SqlDataAdapter SqlDa = new SqlDataAdapter();
                 SqlDa.SelectCommand = GetDataCommand(sql);
+                using SqlConnection con = SqlDa.SelectCommand.Connection;
                 SqlDa.Fill(ds);
                 SqlDa.SelectCommand.Connection.Close();
                 SqlDa.SelectCommand.Dispose();
@@ -257,6 +264,7 @@ namespace DataAccess
                 DataTable ds = new DataTable();
                 SqlDataAdapter SqlDa = new SqlDataAdapter();
                 SqlDa.SelectCommand = GetDataCommand(sql, param);
+                using SqlConnection con = SqlDa.SelectCommand.Connection;
                 SqlDa.Fill(ds);
                 SqlDa.SelectCommand.Connection.Close();
                 SqlDa.SelectCommand.Dispose();
@@ -275,6 +283,7 @@ namespace DataAccess
                 DataTable ds = new DataTable();
                 SqlDataAdapter SqlDa = new SqlDataAdapter();
                 SqlDa.SelectCommand = GetDataCommand(sql, param);
+                using SqlConnection con = SqlDa.SelectCommand.Connection;
                 SqlDa.Fill(ds);
                 SqlDa.SelectCommand.Connection.Close();
                 SqlDa.SelectCommand.Dispose();
@@ -293,6 +302,7 @@ namespace DataAccess
                 DataTable ds = new DataTable();
                 SqlDataAdapter SqlDa = new SqlDataAdapter();
                 SqlDa.SelectCommand = GetDataCommand(sql);
+                using SqlConnection con = SqlDa.SelectCommand.Connection;
                 SqlDa.Fill(ds);
                 SqlDa.SelectCommand.Connection.Close();
                 SqlDa.SelectCommand.Dispose();
@@ -396,7 +406,8 @@ namespace DataAccess
 
                 // GetConnection hands over a connection that is already open, and the bulk copy
                 // runs on it.
-                SqlBulkCopy bulkCopy = new SqlBulkCopy(GetConnection());
+                using SqlConnection con = GetConnection();
+                SqlBulkCopy bulkCopy = new SqlBulkCopy(con);
                 // Source column i goes to destination column i + 1 for 0 to 25, so destination
                 // column 0 is never written by this load. For example, source column 5 lands in
                 // destination column 6.

@@ -25,10 +25,11 @@ public class DataAccessTests
         ConfigurationManager.RefreshSection("appSettings");
     }
 
-    // Points Constring at the stand-in and empties the Employee table.
-    static void UseServer()
+    // Points Constring at the stand-in and empties the Employee table. With a pool of one, a call
+    // that leaks its connection makes the next call time out.
+    static void UseServer(int maxPoolSize = 100)
     {
-        SetConstring("Data Source=127.0.0.1," + Server.Port + ";User ID=sa;Password=x");
+        SetConstring("Data Source=127.0.0.1," + Server.Port + ";User ID=sa;Password=x;Connect Timeout=2;Max Pool Size=" + maxPoolSize);
         ExecuteCommand("ClearEmployees");
     }
 
@@ -135,7 +136,7 @@ public class DataAccessTests
     [Fact]
     public void BulkLoadPutsEachColumnWhereTheMappingSays()
     {
-        UseServer();
+        UseServer(1);
         DataTable table = new DataTable();
         for (int i = 0; i < 28; i++)
         {
@@ -155,15 +156,17 @@ public class DataAccessTests
         Assert.All(new[] { 27, 28 }, column => Assert.Equal(DBNull.Value, loaded.Rows[0][column]));
         table.Columns.RemoveAt(27);
         Assert.ThrowsAny<Exception>(() => BulkLoad(table));
+        Assert.Equal(2, GetDataTable("GetRvlfEmployees").Rows.Count);
     }
 
     [Fact]
     public void MissingOrFailingProcedureThrowsTheServersError()
     {
-        UseServer();
+        UseServer(1);
         SqlException error = Assert.Throws<SqlException>(() => ExecuteCommand("NoSuchProcedure"));
         Assert.Contains("Could not find stored procedure 'NoSuchProcedure'", error.Message);
         error = Assert.Throws<SqlException>(() => GetDataTable("AddEmployee", new Hashtable { { "@Name", "Ann" } }));
         Assert.Contains("@Age", error.Message);
+        Assert.All(new Action[] { () => ExecuteScaler("NoSuchProcedure", null), () => GetDataReader("NoSuchProcedure"), () => GetDataSet("NoSuchProcedure"), () => ExecuteCommand("NoSuchProcedure") }, call => Assert.Throws<SqlException>(call));
     }
 }
