@@ -338,9 +338,8 @@ namespace DataAccess
         {
             try
             {
-                string connectString = GetString();
                 //build a sql connection object...
-                SqlConnection sqlCon = new SqlConnection(@connectString);
+                SqlConnection sqlCon = new SqlConnection(GetString());
 
                 // A newly built connection is always Closed, so Open always runs here.
                 if (sqlCon.State == ConnectionState.Closed)
@@ -390,8 +389,7 @@ namespace DataAccess
             {
                 // A missing "Constring" key makes the indexer return null, so ToString throws and
                 // every call that needs a connection fails.
-                string connectString = ConfigurationManager.AppSettings["Constring"].ToString();
-                return connectString;
+                return ConfigurationManager.AppSettings["Constring"].ToString();
             }
             catch(Exception ex)
             {
