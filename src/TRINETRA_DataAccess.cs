@@ -261,15 +261,15 @@ namespace DataAccess
             try
             {
                 // Fill on a single DataTable keeps only the first result set.
-                DataTable ds = new DataTable();
+                DataTable dt = new DataTable();
                 SqlDataAdapter SqlDa = new SqlDataAdapter();
                 SqlDa.SelectCommand = GetDataCommand(sql, param);
                 using SqlConnection con = SqlDa.SelectCommand.Connection;
-                SqlDa.Fill(ds);
+                SqlDa.Fill(dt);
                 SqlDa.SelectCommand.Connection.Close();
                 SqlDa.SelectCommand.Dispose();
                 SqlDa.Dispose();
-                return ds;
+                return dt;
             }
             catch (Exception ex)
             {
@@ -280,15 +280,15 @@ namespace DataAccess
         {
             try
             {
-                DataTable ds = new DataTable();
+                DataTable dt = new DataTable();
                 SqlDataAdapter SqlDa = new SqlDataAdapter();
                 SqlDa.SelectCommand = GetDataCommand(sql, param);
                 using SqlConnection con = SqlDa.SelectCommand.Connection;
-                SqlDa.Fill(ds);
+                SqlDa.Fill(dt);
                 SqlDa.SelectCommand.Connection.Close();
                 SqlDa.SelectCommand.Dispose();
                 SqlDa.Dispose();
-                return ds;
+                return dt;
             }
             catch (Exception ex)
             {
@@ -299,15 +299,15 @@ namespace DataAccess
         {
             try
             {
-                DataTable ds = new DataTable();
+                DataTable dt = new DataTable();
                 SqlDataAdapter SqlDa = new SqlDataAdapter();
                 SqlDa.SelectCommand = GetDataCommand(sql);
                 using SqlConnection con = SqlDa.SelectCommand.Connection;
-                SqlDa.Fill(ds);
+                SqlDa.Fill(dt);
                 SqlDa.SelectCommand.Connection.Close();
                 SqlDa.SelectCommand.Dispose();
                 SqlDa.Dispose();
-                return ds;
+                return dt;
             }
             catch (Exception ex)
             {
